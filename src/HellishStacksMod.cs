@@ -15,6 +15,8 @@ using Il2CppScheduleOne.Networking;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone;
 
+[assembly: MelonInfo(typeof(HellishStacks.HellishStacksMod), "Hellish Stacks", "1.3.0", "Hellish Stacks")]
+
 namespace HellishStacks
 {
     /// <summary>

@@ -8,6 +8,7 @@
  * whenever the multiplier actually changes.
  */
 using HarmonyLib;
+using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppScheduleOne.ObjectScripts;
 using System;
 using System.Collections.Generic;
@@ -182,6 +183,23 @@ namespace HellishStacks
             if (multiplier > 100f) multiplier = 100f;
             if (Math.Abs(Multiplier - multiplier) > 0.00001f) Carries.Clear();
             Multiplier = multiplier;
+        }
+
+        /// <summary>
+        /// Multiplies the minutes passed to one station. The fraction is carried per station, by
+        /// its native pointer, so at 1.5x one minute a call passes 1, 2, 1, 2...; at 1x the minutes
+        /// pass unchanged.
+        /// </summary>
+        public static void Adjust(Il2CppObjectBase station, ref int minutes)
+        {
+            if (station == null || minutes <= 0 || Multiplier <= 1f) return;
+            IntPtr key = station.Pointer;
+            double carry;
+            Carries.TryGetValue(key, out carry);
+            double scaled = minutes * (double)Multiplier + carry;
+            double whole = Math.Min(Math.Floor(scaled), int.MaxValue);
+            Carries[key] = scaled - whole;
+            minutes = (int)whole;
         }
 
         public static void Reset()
