@@ -16,7 +16,7 @@ namespace UnityEngine
     {
         internal bool Destroyed;
 
-        public string name { get; set; }
+        public virtual string name { get; set; }
         public HideFlags hideFlags { get; set; }
 
         private static bool IsNull(Object o)
@@ -157,6 +157,12 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
+
+        public override string name
+        {
+            get { return gameObject.name; }
+            set { gameObject.name = value; }
+        }
 
         public T GetComponent<T>() where T : Component
         {
