@@ -126,6 +126,8 @@ namespace HellishStacks
                 }
                 return;
             }
+            // Switching back on puts the purchased speed back in force, which the disable reset.
+            if (_restoredForDisabled && _upgrades != null) _upgrades.ApplyRuntime();
             _restoredForDisabled = false;
 
             if (!GameBridge.InGame())
