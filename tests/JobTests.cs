@@ -108,6 +108,9 @@ namespace HellishStacks.Tests
             Button icon = home.appIconContainer.Find("HellishSpeedIcon").GetComponent<Button>();
             Assert.Contains(icon, home.appIcons);
             Assert.Contains(icon.GetComponent<Il2CppScheduleOne.UI.UISelectable>(), home.uiPanel.selectables);
+            home.appIcons.Remove(icon);
+            run.Run(0.1f);
+            Assert.Contains(icon, home.appIcons);
 
             run.Scene.Phone.SetIsOpen(true);
             Assert.True(run.Scene.TapIcon("SPEED"));
