@@ -126,7 +126,7 @@ namespace HellishStacks
                 }
                 return;
             }
-            // Switching back on puts the purchased speed back in force, which the disable reset.
+            // Disabling reset the speed to 1.0x, so switching back on applies the purchases again.
             if (_restoredForDisabled && _upgrades != null) _upgrades.ApplyRuntime();
             _restoredForDisabled = false;
 
