@@ -54,9 +54,9 @@ namespace HellishStacks.Tests
         }
 
         /// <summary>Loads another save into the running game, as the game does.</summary>
-        public void Load(string save, string lobby = null, bool host = true)
+        public void Load(string save)
         {
-            Scene = GameScene.Load(save, 0, 1, 10000f, lobby, host);
+            Scene = GameScene.Load(save, 0, 1, 10000f);
             Scene.Home.Start();
             Run(1f);
         }
