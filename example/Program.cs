@@ -99,15 +99,7 @@ internal static class Program
                 if (!GameScene.Click(PageButton())) Console.WriteLine("the buy button is not there or cannot be clicked");
                 break;
             case "esc": _scene.PressExit(); break;
-            case "time":
-                int minutes = int.Parse(arg, CultureInfo.InvariantCulture);
-                _scene.Cauldron.OnTimePass(minutes);
-                _scene.Mixer.OnTimePass(minutes);
-                _scene.MixerMk2.OnTimePass(minutes);
-                _scene.Chemistry.OnTimePass(minutes);
-                _scene.Oven.OnTimePass(minutes);
-                _scene.Rack.OnTimePass(minutes);
-                break;
+            case "time": _scene.PassTime(int.Parse(arg, CultureInfo.InvariantCulture)); break;
             case "uncapped": _scene.Oven.OnUncappedMinPass(); break;
             case "set": Set(arg, words.Length > 2 ? words[2] : ""); break;
             case "wait":

@@ -3,8 +3,8 @@
  * the tests both use it. Load makes the save's managers, the item registry, the player's rank and
  * cash, one owned property with every kind of station, the phone with its home screen, apps
  * canvas and two native icons, and, when asked, a place in a shared lobby. Frame plays one engine
- * frame around the mod's OnUpdate; Click, TapIcon, PressExit and the phone's SetIsOpen are what a
- * player does.
+ * frame around the mod's OnUpdate and PassTime passes the game's minutes; Click, TapIcon,
+ * PressExit and the phone's SetIsOpen are what a player does.
  */
 using System.IO;
 using System.Linq;
@@ -114,6 +114,17 @@ namespace HellishStacks.Stubs
             Time.unscaledTime = now;
             if (Lobby != null && Lobby.IsInLobby) Lobby._lobbyService.Deliver();
             mod.OnUpdate();
+        }
+
+        /// <summary>Passes that many minutes on every station.</summary>
+        public void PassTime(int minutes)
+        {
+            Cauldron.OnTimePass(minutes);
+            Mixer.OnTimePass(minutes);
+            MixerMk2.OnTimePass(minutes);
+            Chemistry.OnTimePass(minutes);
+            Oven.OnTimePass(minutes);
+            Rack.OnTimePass(minutes);
         }
 
         /// <summary>Clicks a button as a player would: only a shown, interactable one reacts.</summary>

@@ -21,15 +21,11 @@ namespace MelonLoader
             SystemType = type;
             Name = name;
             Version = version;
-            Author = author;
-            DownloadLink = downloadLink;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
-        public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     /// <summary>Prints a mod's log lines to the console.</summary>

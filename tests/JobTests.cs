@@ -153,22 +153,12 @@ namespace HellishStacks.Tests
         {
             using ModRun run = new ModRun("UpgradeSpeedPerPurchase = 0.5\n").Start();
             Assert.True(run.Buy());
-            PassMinutes(run, 1);
-            PassMinutes(run, 1);
+            run.Scene.PassTime(1);
+            run.Scene.PassTime(1);
             Assert.All(run.Scene.Stations, station => Assert.Equal(3, station.MinutesPassed));
             run.Scene.Oven.OnUncappedMinPass();
             run.Scene.Oven.OnUncappedMinPass();
             Assert.Equal(6, run.Scene.Oven.MinutesPassed);
-        }
-
-        private static void PassMinutes(ModRun run, int minutes)
-        {
-            run.Scene.Cauldron.OnTimePass(minutes);
-            run.Scene.Mixer.OnTimePass(minutes);
-            run.Scene.MixerMk2.OnTimePass(minutes);
-            run.Scene.Chemistry.OnTimePass(minutes);
-            run.Scene.Oven.OnTimePass(minutes);
-            run.Scene.Rack.OnTimePass(minutes);
         }
 
         [Fact]
