@@ -196,8 +196,10 @@ namespace HellishStacks
             IntPtr key = station.Pointer;
             double carry;
             Carries.TryGetValue(key, out carry);
-            double scaled = minutes * (double)Multiplier + carry;
-            double whole = Math.Min(Math.Floor(scaled), int.MaxValue);
+            // The float multiplier is rounded back to the value it stands for (1.3, not 1.29999995),
+            // and a sum a hair under a whole minute counts as that minute: ten minutes at 1.3x are 13.
+            double scaled = minutes * Math.Round((double)Multiplier, 5) + carry;
+            double whole = Math.Min(Math.Floor(scaled + 1e-9), int.MaxValue);
             Carries[key] = scaled - whole;
             minutes = (int)whole;
         }

@@ -151,14 +151,22 @@ namespace HellishStacks.Tests
         [Fact]
         public void StationsGetTheirMinutesTimesTheMultiplierWithFractionsCarried()
         {
-            using ModRun run = new ModRun("UpgradeSpeedPerPurchase = 0.5\n").Start();
-            Assert.True(run.Buy());
-            run.Scene.PassTime(1);
-            run.Scene.PassTime(1);
-            Assert.All(run.Scene.Stations, station => Assert.Equal(3, station.MinutesPassed));
-            run.Scene.Oven.OnUncappedMinPass();
-            run.Scene.Oven.OnUncappedMinPass();
-            Assert.Equal(6, run.Scene.Oven.MinutesPassed);
+            using (ModRun run = new ModRun("UpgradeSpeedPerPurchase = 0.5\n").Start())
+            {
+                Assert.True(run.Buy());
+                run.Scene.PassTime(1);
+                run.Scene.PassTime(1);
+                Assert.All(run.Scene.Stations, station => Assert.Equal(3, station.MinutesPassed));
+                run.Scene.Oven.OnUncappedMinPass();
+                run.Scene.Oven.OnUncappedMinPass();
+                Assert.Equal(6, run.Scene.Oven.MinutesPassed);
+            }
+
+            // Three purchases of the default +10% are 1.3x, so ten minutes are thirteen.
+            using ModRun tenths = new ModRun().Start(cash: 15000f);
+            for (int i = 0; i < 3; i++) Assert.True(tenths.Buy());
+            tenths.Scene.PassTime(10);
+            Assert.All(tenths.Scene.Stations, station => Assert.Equal(13, station.MinutesPassed));
         }
 
         [Fact]
