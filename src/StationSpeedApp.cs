@@ -774,9 +774,9 @@ namespace HellishStacks
                     // A recent message is coloured by its opening words: text starting "Upgrade"
                     // or "Station speed", case-insensitive, shows in Gold and anything else in
                     // Accent.
-                    bool unaffordable = message.StartsWith("Upgrade", StringComparison.OrdinalIgnoreCase)
+                    bool success = message.StartsWith("Upgrade", StringComparison.OrdinalIgnoreCase)
                                         || message.StartsWith("Station speed", StringComparison.OrdinalIgnoreCase);
-                    _statusText.color = unaffordable ? Gold : Accent;
+                    _statusText.color = success ? Gold : Accent;
                     _statusText.text = message;
                 }
                 else
