@@ -135,14 +135,14 @@ namespace HellishStacks
             if (_insideLabOvenUncapped) return true;
             try
             {
-                int over = 1;
-                StationSpeedRuntime.Adjust(__instance, ref over);
-                if (over <= 1) return true;
+                int minutes = 1;
+                StationSpeedRuntime.Adjust(__instance, ref minutes);
+                if (minutes <= 1) return true;
 
                 _insideLabOvenUncapped = true;
                 try
                 {
-                    __instance.OnTimePass(over);
+                    __instance.OnTimePass(minutes);
                 }
                 finally
                 {
